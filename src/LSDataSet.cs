@@ -101,7 +101,9 @@ namespace QuasaVan.DatabaseUtilities
                 lsTable.SetIndexInfo(aTblKeyInfo) &&
                 lsTable.Open(fCreateIfNew))
             {
-                // Add table object to the list of our tables under this DataSet
+                // Add table object to the list of our tables under this DataSet, held under the
+                // name as given so that the lookup above finds it
+                lsTable.TableName = strTableName;
                 Tables.Add(lsTable);
                 Debug.Print("LSDataSet: OpenTable() SUCCESS");
                 return lsTable;

@@ -24,8 +24,8 @@ namespace QuasaVan.DatabaseUtilities
     public class LSDataTable : DataTable, IEnumerable
     {
         /// <summary>
-        /// Serves both as the DataTable name and as the file path that Open checks with File.Exists
-        /// and passes to Data4 create and open.
+        /// The file path that Open checks with File.Exists and passes to Data4 create and open; it
+        /// is also the DataTable name until LSDataSet holds the table under the name it was given.
         /// </summary>
         private string strTableName;
         /// <summary>
@@ -1440,18 +1440,19 @@ namespace QuasaVan.DatabaseUtilities
                 DS.C4.errorCode = 0;
 
                 int iErrCode;
-                // The seek variant is chosen by the type letter at position iCurrIndex. 'W'
-                // appends null characters and passes an explicit length; a stored length of 200
-                // adds 100 nulls and seeks with length 200. 'B' seeks on KeyPart1 unboxed as a
-                // double, so it must then be a boxed double. Any other letter seeks on the
-                // formatted string.
-                if (acR4Types[iCurrIndex] == 'W')
+                // The seek variant is chosen by the type letter of the selected key's first
+                // column. 'W' appends null characters and passes an explicit length; a stored
+                // length of 200 adds 100 nulls and seeks with length 200. 'B' seeks on KeyPart1
+                // unboxed as a double, so it must then be a boxed double. Any other letter seeks
+                // on the formatted string.
+                uint uiKeyCol = (uint)htNameToCol[aTblKeys[iCurrIndex].strKeyColumn1];
+                if (acR4Types[uiKeyCol] == 'W')
                 {
-                    string strNulls = new String('\0', (int)auiMaxLengths[iCurrIndex] / 2);
+                    string strNulls = new String('\0', (int)auiMaxLengths[uiKeyCol] / 2);
                     strKey += strNulls;
-                    iErrCode = D4.seek(strKey, (short)auiMaxLengths[iCurrIndex]);
+                    iErrCode = D4.seek(strKey, (short)auiMaxLengths[uiKeyCol]);
                 }
-                else if (acR4Types[iCurrIndex] == 'B')
+                else if (acR4Types[uiKeyCol] == 'B')
                 {
                     iErrCode = D4.seek((double)KeyPart1);
                 }
@@ -1825,7 +1826,8 @@ namespace QuasaVan.DatabaseUtilities
         /// <summary>
         /// Parses the 16-digit text written by SetField(DateTime) by position: 4 digits, then six
         /// 2-digit groups at offsets 4 to 14, passed in that order to the seven-part DateTime
-        /// constructor. The text needs at least 16 characters, or Substring throws.
+        /// constructor, the last group, hundredths of a second, as milliseconds. The text needs at
+        /// least 16 characters, or Substring throws.
         /// </summary>
         private bool GetField(uint uiColNum, out DateTime dtValue)
         {
@@ -1842,7 +1844,7 @@ namespace QuasaVan.DatabaseUtilities
             int iMS = Int32.Parse(strDateTime.Substring(12, 2));
             int iNS = Int32.Parse(strDateTime.Substring(14, 2));
             
-            dtValue = new DateTime(iYYYY, iMM, iDD, iHH, iSS, iMS, iNS);
+            dtValue = new DateTime(iYYYY, iMM, iDD, iHH, iSS, iMS, iNS * 10);
 
             return true;
         }
