@@ -56,7 +56,7 @@ namespace QuasaVan.DatabaseUtilities.Tests
         public void Writes_RefuseDuplicateKeysRowsInUseAndRowsNeverAdded()
         {
             LSDataTable tbl = OpenParts();
-            AddPart(tbl, 1, "bolt");
+            tbl.ReleaseRecord(AddPart(tbl, 1, "bolt"));
             LSDataRow dr;
             tbl.NewRecord(out dr);
             dr["ID"] = 1;
@@ -68,6 +68,7 @@ namespace QuasaVan.DatabaseUtilities.Tests
             Assert.False(tbl.DeleteRecord(dr));
             Assert.Equal(ErrorCode.ecRecordNeverAdded, tbl.LastError);
 
+            Assert.True(tbl.ReadRecordByKey(1, out dr));
             Assert.True(tbl.ReadRecordByKey(1, out dr));
             Assert.False(tbl.DeleteRecord(dr));
             Assert.Equal(ErrorCode.ecRecordInUse, tbl.LastError);

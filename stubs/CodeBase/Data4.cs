@@ -53,10 +53,6 @@ namespace CodeBase
         private TagDef tagSelected;
         private bool fChanged;
 
-        public Data4()
-        {
-        }
-
         public int create(ref Code4 code4, string path, ref Field4info fields, ref Tag4info tags)
         {
             c4 = code4;
@@ -124,7 +120,7 @@ namespace CodeBase
                     aRecords = aNewRecords;
                 }
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidDataException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidDataException || e is FormatException)
             {
                 return Fail(iErrFile);
             }
@@ -177,11 +173,8 @@ namespace CodeBase
 
         public int seek(double key)
         {
-            return Seek(rec =>
-            {
-                int iField = FieldIndex(tagSelected.strExpr.Split('+')[0].Trim());
-                return Field4.Number(aFields[iField].cType, rec.aValues[iField]) == key;
-            });
+            int iField = tagSelected == null ? -1 : FieldIndex(tagSelected.strExpr.Split('+')[0].Trim());
+            return Seek(rec => Field4.Number(aFields[iField].cType, rec.aValues[iField]) == key);
         }
 
         public int go(int recNo)
