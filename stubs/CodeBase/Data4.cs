@@ -58,15 +58,9 @@ namespace CodeBase
             c4 = code4;
             aFields = new List<FieldDef>(fields.aFields);
             aTags = tags == null ? new List<TagDef>() : new List<TagDef>(tags.aTags);
-            foreach (TagDef tag in aTags)
+            if (aTags.Exists(tag => Array.IndexOf(TagFields(tag), -1) >= 0))
             {
-                foreach (string strPart in tag.strExpr.Split('+'))
-                {
-                    if (FieldIndex(strPart.Trim()) < 0)
-                    {
-                        return Fail(iErrTag);
-                    }
-                }
+                return Fail(iErrTag);
             }
 
             strPath = path;
@@ -173,7 +167,7 @@ namespace CodeBase
 
         public int seek(double key)
         {
-            int iField = tagSelected == null ? -1 : FieldIndex(tagSelected.strExpr.Split('+')[0].Trim());
+            int iField = tagSelected == null ? -1 : TagFields(tagSelected)[0];
             return Seek(rec => Field4.Number(aFields[iField].cType, rec.aValues[iField]) == key);
         }
 
@@ -311,6 +305,14 @@ namespace CodeBase
             return aFields == null ? -1 : aFields.FindIndex(fd => string.Equals(fd.strName, strName, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The positions of the fields in a tag's expression, -1 for a name that isn't a field.
+        /// </summary>
+        private int[] TagFields(TagDef tag)
+        {
+            return Array.ConvertAll(tag.strExpr.Split('+'), strPart => FieldIndex(strPart.Trim()));
+        }
+
         private int Fail(int iErr)
         {
             c4.errorCode = iErr;
@@ -336,9 +338,8 @@ namespace CodeBase
         private string KeyOf(TagDef tag, Record rec)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (string strPart in tag.strExpr.Split('+'))
+            foreach (int iField in TagFields(tag))
             {
-                int iField = FieldIndex(strPart.Trim());
                 byte[] ab = rec.aValues[iField];
                 sb.Append(aFields[iField].cType == 'T' ? Field4.Text('T', ab) : Encoding.Latin1.GetString(ab));
             }
