@@ -213,28 +213,32 @@ namespace QuasaVan.DatabaseUtilities
             }
             set
             {
-                if (value != iCacheLimit)
+                // Changes the cache under the same lock as record reads.
+                lock(D4)
                 {
-                    // A negative limit is clamped to 0, which makes every released row eligible
-                    // for eviction.
-                    if (value < 0)
-                        iCacheLimit = 0;
-                    else
-                        iCacheLimit = value;
-
-                    //remove rows from cache until we've reached the new limit, or
-                    //we've removed all the rows that are available to be removed
-                    while (Rows.Count > iCacheLimit && htDeadRows.Count > 0 && uiDeadFirst != uiDeadNext)
+                    if (value != iCacheLimit)
                     {
-                        LSDataRow	dr = (LSDataRow)htDeadRows[uiDeadFirst];
-                        // A null slot is a row that was revived from the middle of the list; only
-                        // the counter moves past it.
-                        if (dr != null)
+                        // A negative limit is clamped to 0, which makes every released row eligible
+                        // for eviction.
+                        if (value < 0)
+                            iCacheLimit = 0;
+                        else
+                            iCacheLimit = value;
+
+                        //remove rows from cache until we've reached the new limit, or
+                        //we've removed all the rows that are available to be removed
+                        while (Rows.Count > iCacheLimit && htDeadRows.Count > 0 && uiDeadFirst != uiDeadNext)
                         {
-                            Rows.Remove(dr);
-                            htDeadRows.Remove(uiDeadFirst);
+                            LSDataRow	dr = (LSDataRow)htDeadRows[uiDeadFirst];
+                            // A null slot is a row that was revived from the middle of the list;
+                            // only the counter moves past it.
+                            if (dr != null)
+                            {
+                                Rows.Remove(dr);
+                                htDeadRows.Remove(uiDeadFirst);
+                            }
+                            uiDeadFirst++;
                         }
-                        uiDeadFirst++;
                     }
                 }
             }
@@ -242,8 +246,8 @@ namespace QuasaVan.DatabaseUtilities
     
         public bool LockAll()
         {
-            // Any non-negative result from lockAll is reported as success.
-            return D4.lockAll() >= 0;
+            // Only 0 from lockAll is success; a positive code means another user holds a lock.
+            return D4.lockAll() == 0;
         }
 
         public LSDataRow	LSNewRow()
@@ -254,26 +258,30 @@ namespace QuasaVan.DatabaseUtilities
 
         public bool Pack()
         {
-            int iErrMemoComp;
-            int iErrCodeBase;
-
-            // Memo compression runs first and the pack runs even if it fails; success needs both
-            // calls to return 0.
-            iErrMemoComp = D4.memoCompress();
-
-            iErrCodeBase = D4.pack();
-
-            if (iErrMemoComp == 0 && iErrCodeBase == 0)
+            lock(D4)
             {
-                // Packing removes deleted records and renumbers the rest, so every cached row,
-                // referenced or not, is dropped instead of being left with a stale record number.
-                Rows.Clear();
-                htDeadRows.Clear();
-                return true;
-            }
-            else
-            {
-                return false;
+                int iErrMemoComp;
+                int iErrCodeBase;
+
+                // Memo compression runs first and the pack runs even if it fails; success needs
+                // both calls to return 0.
+                iErrMemoComp = D4.memoCompress();
+
+                iErrCodeBase = D4.pack();
+
+                if (iErrMemoComp == 0 && iErrCodeBase == 0)
+                {
+                    // Packing removes deleted records and renumbers the rest, so every cached row,
+                    // referenced or not, is dropped instead of being left with a stale record
+                    // number.
+                    Rows.Clear();
+                    htDeadRows.Clear();
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
             }
         }
 
@@ -615,6 +623,11 @@ namespace QuasaVan.DatabaseUtilities
                         strKeyFormat = "{0," + uiMaxLength + ":D}";
                         break;
 			   	
+                    case 'T':
+
+                        strKeyFormat = "{0:yyyyMMddHHmmssff}";
+                        break;
+			   	
                     case 'W':
 
                         // Unicode key parts are formatted without any width or padding.
@@ -679,6 +692,11 @@ namespace QuasaVan.DatabaseUtilities
                             strKeyFormat = strKeyFormat + "{1," + uiMaxLength2 + ":D}";
                             break;
 			   		
+                        case 'T':
+
+                            strKeyFormat = strKeyFormat + "{1:yyyyMMddHHmmssff}";
+                            break;
+			   		
                         case 'W':
 
                             strKeyFormat = strKeyFormat + "{1}";
@@ -724,7 +742,7 @@ namespace QuasaVan.DatabaseUtilities
         }
 
         /// <summary>
-        /// Uses the same non-negative test as LockAll.
+        /// Any non-negative result from unlock is reported as success.
         /// </summary>
         public bool Unlock()
         {
@@ -1355,9 +1373,10 @@ namespace QuasaVan.DatabaseUtilities
 
         /// <summary>
         /// Looks a record up by the selected key: first in the cache with Rows.Find on the raw
-        /// values, then by formatting them with the key's format string and seeking. An index must
-        /// be selected, and KeyPart2 is used only when it is not null. A returned row carries one
-        /// more reference, as in ReadRecordByNumber.
+        /// values, then by formatting them with the key's format string and seeking. Under a
+        /// non-unique key the cache is searched only after the seek, with the record number found.
+        /// An index must be selected, and KeyPart2 is used only when it is not null. A returned
+        /// row carries one more reference, as in ReadRecordByNumber.
         /// </summary>
         public bool ReadRecordByKey(object KeyPart1, object KeyPart2, out LSDataRow dr)
         {
@@ -1397,7 +1416,9 @@ namespace QuasaVan.DatabaseUtilities
                     KeyValues[1] = KeyPart2;
                 }
                 KeyValues[0] = KeyPart1;
-                dr = (LSDataRow)Rows.Find(KeyValues);
+                // A non-unique key's PrimaryKey ends with the record number, which only the seek
+                // below finds, so its cache lookup waits for that.
+                dr = aTblKeys[iCurrIndex].fUniqueKeys ? (LSDataRow)Rows.Find(KeyValues) : null;
                 if (dr != null)
                 {
                     dr.iRefCount++;
@@ -1427,7 +1448,12 @@ namespace QuasaVan.DatabaseUtilities
                 //whole chars as is
                 string strKey;
                 // The key's format pads each part to its field width; for example, 42 with
-                // {0,12:D} becomes ten spaces followed by 42, matching the stored numeric text.
+                // {0,12:D} becomes ten spaces followed by 42, matching the stored numeric text. A
+                // logical field stores T or F, so a bool part is given as that letter.
+                if (KeyPart1 is bool)
+                    KeyPart1 = (bool)KeyPart1 ? "T" : "F";
+                if (KeyPart2 is bool)
+                    KeyPart2 = (bool)KeyPart2 ? "T" : "F";
                 if (KeyPart2 != null)
                 {
                     strKey = string.Format(astrKeyFormats[iCurrIndex], KeyPart1, KeyPart2);
@@ -1464,6 +1490,34 @@ namespace QuasaVan.DatabaseUtilities
                 // Only a seek result of 0 counts as found; any other code goes to LastErrorEx.
                 if (iErrCode == 0)
                 {
+                    if (!aTblKeys[iCurrIndex].fUniqueKeys)
+                    {
+                        Array.Resize(ref KeyValues, KeyValues.Length + 1);
+                        KeyValues[KeyValues.Length - 1] = D4.recNo();
+                        dr = (LSDataRow)Rows.Find(KeyValues);
+                    }
+                    if (dr != null)
+                    {
+                        dr.iRefCount++;
+
+                        // Takes a revived row off the dead list as above.
+                        if (dr.iRefCount == 1)
+                        {
+                            htDeadRows.Remove(dr.uiDeadRowIndex);
+
+                            if (dr.uiDeadRowIndex == uiDeadFirst)
+                            {
+                                uiDeadFirst++;
+                            }
+                            else if (dr.uiDeadRowIndex == uiDeadNext - 1)
+                            {
+                                uiDeadNext--;
+                            }
+                        }
+
+                        return true;
+                    }
+
                     dr = LSNewRow();
                     FillRow(dr);
                     return true;
@@ -1786,7 +1840,10 @@ namespace QuasaVan.DatabaseUtilities
         private bool GetField(uint uiColNum, out uint uiValue)
         {
             Field4 F4 = (Field4)aF4[uiColNum];
-            uiValue = (uint)F4.getInt();
+            long lValue;
+            // Read as a long so that a value stored in its old negative form keeps its bits.
+            Int64.TryParse(F4.str(), out lValue);
+            uiValue = (uint)lValue;
 
             return true;
         }
@@ -1794,7 +1851,7 @@ namespace QuasaVan.DatabaseUtilities
         private bool GetField(uint uiColNum, out long lValue)
         {
             Field4 F4 = (Field4)aF4[uiColNum];
-            lValue = F4.getInt();
+            Int64.TryParse(F4.str(), out lValue);
 
             return true;
         }
@@ -1802,7 +1859,7 @@ namespace QuasaVan.DatabaseUtilities
         private bool GetField(uint uiColNum, out ulong ulValue)
         {
             Field4 F4 = (Field4)aF4[uiColNum];
-            ulValue = (ulong)F4.getInt();
+            UInt64.TryParse(F4.str(), out ulValue);
 
             return true;
         }
@@ -1984,7 +2041,7 @@ namespace QuasaVan.DatabaseUtilities
             {
                 if (auiMaxLengths[uiColNum] == 10)
                 {
-                    ((Field4)aF4[uiColNum]).assignInt((int)uiValue);
+                    ((Field4)aF4[uiColNum]).assign(uiValue.ToString().PadLeft(10));
                     return true;
                 }
             }
@@ -1998,7 +2055,7 @@ namespace QuasaVan.DatabaseUtilities
             {
                 if (auiMaxLengths[uiColNum] == 20)
                 {
-                    ((Field4)aF4[uiColNum]).assignInt((int)lValue);
+                    ((Field4)aF4[uiColNum]).assign(lValue.ToString().PadLeft(20));
                     return true;
                 }
             }
@@ -2012,7 +2069,7 @@ namespace QuasaVan.DatabaseUtilities
             {
                 if (auiMaxLengths[uiColNum] == 20)
                 {
-                    ((Field4)aF4[uiColNum]).assignInt((int)ulValue);
+                    ((Field4)aF4[uiColNum]).assign(ulValue.ToString().PadLeft(20));
                     return true;
                 }
             }

@@ -31,9 +31,9 @@ namespace QuasaVan.DatabaseUtilities.Tests
             { "BOOL", true },
             { "STR", "hello" },
             { "INT", -42 },
-            { "UINT", 4000000000u },
-            { "LONG", 1234567890L },
-            { "ULONG", 2000000000UL },
+            { "UINT", 3000000000u },
+            { "LONG", -987654321012345678L },
+            { "ULONG", 18446744073709551615UL },
             { "FLOAT", 3.25f },
             { "DOUBLE", Math.PI },
             { "DATE", new DateTime(2024, 2, 29, 23, 59, 58) },
@@ -47,6 +47,8 @@ namespace QuasaVan.DatabaseUtilities.Tests
         private static readonly LSDataKey[] aAllTypesKeys =
         {
             new LSDataKey { strKeyName = "BYINT", strKeyColumn1 = "INT", fUniqueKeys = true, fAscendingOrder = true },
+            new LSDataKey { strKeyName = "BYDATE", strKeyColumn1 = "DATE", fAscendingOrder = true },
+            new LSDataKey { strKeyName = "BYBOOL", strKeyColumn1 = "BOOL", fAscendingOrder = true },
         };
 
         private LSDataTable OpenAllTypes()
@@ -129,6 +131,14 @@ namespace QuasaVan.DatabaseUtilities.Tests
             AssertAllValues(dr);
             Assert.False(dr.fDeleted);
             Assert.False((bool)ReadNumber(tbl, 2)["BOOL"]);
+
+            // Date-time and logical keys find the records that are already cached.
+            Assert.True(tbl.SelectIndex(1));
+            Assert.True(tbl.ReadRecordByKey(dictValues["DATE"], out dr), tbl.LastError.ToString());
+            Assert.Equal(1, dr.RecordNum);
+            Assert.True(tbl.SelectIndex(2));
+            Assert.True(tbl.ReadRecordByKey(false, out dr), tbl.LastError.ToString());
+            Assert.Equal(2, dr.RecordNum);
         }
 
         [Fact]
@@ -158,6 +168,7 @@ namespace QuasaVan.DatabaseUtilities.Tests
             {
                 PartKeys()[0],
                 new LSDataKey { strKeyName = "BYNAMEID", strKeyColumn1 = "NAME", strKeyColumn2 = "ID", fUniqueKeys = true, fAscendingOrder = true },
+                new LSDataKey { strKeyName = "BYNAME", strKeyColumn1 = "NAME", fAscendingOrder = true },
             };
             LSDataTable tbl = NewSet().OpenTable("parts", PartColumns(), aKeys, true);
             tbl.ReleaseRecord(AddPart(tbl, 1, "nut"));
@@ -175,6 +186,14 @@ namespace QuasaVan.DatabaseUtilities.Tests
             Assert.True(tbl.ReadRecordByKey("nut", 2, out dr), tbl.LastError.ToString());
             Assert.Equal(2, dr.RecordNum);
             Assert.False(tbl.ReadRecordByKey("nut", 3, out dr));
+
+            // A non-unique key reads the first record holding it, and the cached row on a second read.
+            Assert.True(tbl.SelectIndex(2));
+            Assert.True(tbl.ReadRecordByKey("nut", out dr), tbl.LastError.ToString());
+            Assert.Equal(1, dr.RecordNum);
+            LSDataRow drAgain;
+            Assert.True(tbl.ReadRecordByKey("nut", out drAgain), tbl.LastError.ToString());
+            Assert.Same(dr, drAgain);
         }
 
         [Fact]
@@ -266,11 +285,15 @@ namespace QuasaVan.DatabaseUtilities.Tests
         }
 
         [Fact]
-        public void LockAllAndUnlock_SucceedOnlyWhileOpen()
+        public void LockAllAndUnlock_SucceedOnlyWhileOpenAndNotHeldByAnother()
         {
             LSDataTable tbl = OpenParts();
+            LSDataTable tblOther = OpenParts(false);
             Assert.True(tbl.LockAll());
+            Assert.False(tblOther.LockAll());
             Assert.True(tbl.Unlock());
+            Assert.True(tblOther.LockAll());
+            tblOther.Close();
             tbl.Close();
             Assert.False(tbl.LockAll());
             Assert.False(tbl.Unlock());

@@ -3,7 +3,8 @@
  * Data4 keeps one table in memory while it is open: its fields, its tags, its records with their
  * deleted flags, and a record buffer that Field4 and Field4memo read and assign. The file on disk
  * holds the same things in the stand-in's own layout and is written by create, flush, pack,
- * memoCompress and, when something changed, close.
+ * memoCompress and, when something changed, close. A lockAll is held until unlock or close, and
+ * other openers of the same file in the process are refused it meanwhile.
  */
 using System;
 using System.Collections.Generic;
@@ -37,6 +38,13 @@ namespace CodeBase
         private const int iErrUnique = -40;
         private const int iErrTag = -50;
         private const int iErrClosed = -60;
+        // Positive: the table is locked by another opener of the same file.
+        private const int iLocked = 50;
+
+        /// <summary>
+        /// The Data4 holding lockAll on each full file path, shared by every opener in the process.
+        /// </summary>
+        private static readonly Dictionary<string, Data4> dictLocks = new Dictionary<string, Data4>();
 
         private const string strMagic = "CODEBASE-STANDIN-1";
 
@@ -131,6 +139,7 @@ namespace CodeBase
             {
                 iErr = Save();
             }
+            unlock();
             aRecords = null;
             return iErr;
         }
@@ -292,12 +301,37 @@ namespace CodeBase
 
         public int lockAll()
         {
-            return aRecords == null ? iErrClosed : 0;
+            if (aRecords == null)
+            {
+                return iErrClosed;
+            }
+            lock(dictLocks)
+            {
+                Data4 d4Holder;
+                if (dictLocks.TryGetValue(Path.GetFullPath(strPath), out d4Holder) && d4Holder != this)
+                {
+                    return iLocked;
+                }
+                dictLocks[Path.GetFullPath(strPath)] = this;
+            }
+            return 0;
         }
 
         public int unlock()
         {
-            return aRecords == null ? iErrClosed : 0;
+            if (aRecords == null)
+            {
+                return iErrClosed;
+            }
+            lock(dictLocks)
+            {
+                Data4 d4Holder;
+                if (dictLocks.TryGetValue(Path.GetFullPath(strPath), out d4Holder) && d4Holder == this)
+                {
+                    dictLocks.Remove(Path.GetFullPath(strPath));
+                }
+            }
+            return 0;
         }
 
         internal int FieldIndex(string strName)
