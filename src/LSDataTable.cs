@@ -921,6 +921,30 @@ namespace QuasaVan.DatabaseUtilities
             }
         }
 
+        //adds a reference to a row found in the cache
+        private void AddRowReference(LSDataRow dr)
+        {
+            dr.iRefCount++;
+
+            // A count of 1 means the row had no references and was parked on the dead list, so it
+            // is taken off. Only the ends of the list move: with entries 3 to 6 (uiDeadFirst 3,
+            // uiDeadNext 7), reviving 3 makes uiDeadFirst 4, reviving 6 makes uiDeadNext 6, and
+            // reviving 5 leaves a hole that eviction steps over.
+            if (dr.iRefCount == 1)
+            {
+                htDeadRows.Remove(dr.uiDeadRowIndex);
+                
+                if (dr.uiDeadRowIndex == uiDeadFirst)
+                {
+                    uiDeadFirst++;
+                }
+                else if (dr.uiDeadRowIndex == uiDeadNext - 1)
+                {
+                    uiDeadNext--;
+                }
+            }
+        }
+
         //assumes the current record is valid and active
         private void FillRow(LSDataRow dr)
         {
@@ -1322,26 +1346,7 @@ namespace QuasaVan.DatabaseUtilities
                 dr = (LSDataRow)Rows.Find(KeyValues);
                 if (dr != null)
                 {
-                    dr.iRefCount++;
-
-                    // A count of 1 means the row had no references and was parked on the dead
-                    // list, so it is taken off. Only the ends of the list move: with entries 3 to
-                    // 6 (uiDeadFirst 3, uiDeadNext 7), reviving 3 makes uiDeadFirst 4, reviving 6
-                    // makes uiDeadNext 6, and reviving 5 leaves a hole that eviction steps over.
-                    if (dr.iRefCount == 1)
-                    {
-                        htDeadRows.Remove(dr.uiDeadRowIndex);
-                        
-                        if (dr.uiDeadRowIndex == uiDeadFirst)
-                        {
-                            uiDeadFirst++;
-                        }
-                        else if (dr.uiDeadRowIndex == uiDeadNext - 1)
-                        {
-                            uiDeadNext--;
-                        }
-                    }
-
+                    AddRowReference(dr);
                     return true;
                 }
 
@@ -1421,23 +1426,7 @@ namespace QuasaVan.DatabaseUtilities
                 dr = aTblKeys[iCurrIndex].fUniqueKeys ? (LSDataRow)Rows.Find(KeyValues) : null;
                 if (dr != null)
                 {
-                    dr.iRefCount++;
-
-                    // Takes a revived row off the dead list in the same way as ReadRecordByNumber.
-                    if (dr.iRefCount == 1)
-                    {
-                        htDeadRows.Remove(dr.uiDeadRowIndex);
-                        
-                        if (dr.uiDeadRowIndex == uiDeadFirst)
-                        {
-                            uiDeadFirst++;
-                        }
-                        else if (dr.uiDeadRowIndex == uiDeadNext - 1)
-                        {
-                            uiDeadNext--;
-                        }
-                    }
-                    
+                    AddRowReference(dr);
                     return true;
                 }
 
@@ -1498,23 +1487,7 @@ namespace QuasaVan.DatabaseUtilities
                     }
                     if (dr != null)
                     {
-                        dr.iRefCount++;
-
-                        // Takes a revived row off the dead list as above.
-                        if (dr.iRefCount == 1)
-                        {
-                            htDeadRows.Remove(dr.uiDeadRowIndex);
-
-                            if (dr.uiDeadRowIndex == uiDeadFirst)
-                            {
-                                uiDeadFirst++;
-                            }
-                            else if (dr.uiDeadRowIndex == uiDeadNext - 1)
-                            {
-                                uiDeadNext--;
-                            }
-                        }
-
+                        AddRowReference(dr);
                         return true;
                     }
 

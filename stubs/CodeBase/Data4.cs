@@ -42,7 +42,7 @@ namespace CodeBase
         private const int iLocked = 50;
 
         /// <summary>
-        /// The Data4 holding lockAll on each full file path, shared by every opener in the process.
+        /// The Data4 holding lockAll on each file's full path, shared by every opener in the process.
         /// </summary>
         private static readonly Dictionary<string, Data4> dictLocks = new Dictionary<string, Data4>();
 
@@ -71,7 +71,7 @@ namespace CodeBase
                 return Fail(iErrTag);
             }
 
-            strPath = path;
+            strPath = Path.GetFullPath(path);
             aRecords = new List<Record>();
             Reset();
             int iErr = Save();
@@ -127,7 +127,7 @@ namespace CodeBase
                 return Fail(iErrFile);
             }
 
-            strPath = path;
+            strPath = Path.GetFullPath(path);
             Reset();
             return 0;
         }
@@ -308,11 +308,11 @@ namespace CodeBase
             lock(dictLocks)
             {
                 Data4 d4Holder;
-                if (dictLocks.TryGetValue(Path.GetFullPath(strPath), out d4Holder) && d4Holder != this)
+                if (dictLocks.TryGetValue(strPath, out d4Holder) && d4Holder != this)
                 {
                     return iLocked;
                 }
-                dictLocks[Path.GetFullPath(strPath)] = this;
+                dictLocks[strPath] = this;
             }
             return 0;
         }
@@ -326,9 +326,9 @@ namespace CodeBase
             lock(dictLocks)
             {
                 Data4 d4Holder;
-                if (dictLocks.TryGetValue(Path.GetFullPath(strPath), out d4Holder) && d4Holder == this)
+                if (dictLocks.TryGetValue(strPath, out d4Holder) && d4Holder == this)
                 {
-                    dictLocks.Remove(Path.GetFullPath(strPath));
+                    dictLocks.Remove(strPath);
                 }
             }
             return 0;
