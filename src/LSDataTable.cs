@@ -588,7 +588,6 @@ namespace QuasaVan.DatabaseUtilities
                 }
 
                 uiColNum = (uint)htNameToCol[lsdk.strKeyColumn1];
-                DataColumn aColInfo = Columns[(int)uiColNum];
                 uiMaxLength = auiMaxLengths[uiColNum];
                 // A column stored as a memo (stored length over 254) cannot be part of a key.
                 if (uiMaxLength > 254)
@@ -657,7 +656,6 @@ namespace QuasaVan.DatabaseUtilities
                     }
 
                     uiColNum2 = (uint)htNameToCol[lsdk.strKeyColumn2];
-                    DataColumn aColInfo2 = Columns[(int)uiColNum2];
                     uiMaxLength2 = auiMaxLengths[uiColNum2];
                     if (uiMaxLength2 > 254)
                     {
