@@ -109,7 +109,7 @@ namespace QuasaVan.DatabaseUtilities
         /// </summary>
         private char[] _acWhiteSpace = {' '};
 
-        // Contstructor
+        // Constructor
         public LSDataTable(LSDataSet ds, string strName) : base(strName)
         {
             // The table name passed to the base class is also the file path used by Open.
@@ -303,9 +303,9 @@ namespace QuasaVan.DatabaseUtilities
             uint uiPrecision;
             FieldType ftTypeFromUser;
             
-            Type aR2Type;
+            Type tR2Type;
 
-            DataColumn aR2Col;
+            DataColumn dcR2Col;
             
             //cannot change the schema after it has been set
             if (fSchemaSet)
@@ -365,7 +365,7 @@ namespace QuasaVan.DatabaseUtilities
 
                         uiMaxLength = 1;
                         cR4Type = 'L';
-                        aR2Type = typeof(System.Boolean);
+                        tR2Type = typeof(System.Boolean);
                         break;
     		    
                     case FieldType.ftString:
@@ -377,7 +377,7 @@ namespace QuasaVan.DatabaseUtilities
                         else
                             cR4Type = 'M';
 			   			
-                        aR2Type = typeof(System.String);
+                        tR2Type = typeof(System.String);
                         break;
 			   		
                     // Numeric widths are 12 for int, 10 for uint and 20 for the 64-bit types. The
@@ -386,35 +386,35 @@ namespace QuasaVan.DatabaseUtilities
 
                         uiMaxLength = 12;
                         cR4Type = 'N';
-                        aR2Type = typeof(System.Int32);
+                        tR2Type = typeof(System.Int32);
                         break;
 
                     case FieldType.ftUInt:
 
                         uiMaxLength = 10;
                         cR4Type = 'N';
-                        aR2Type = typeof(System.UInt32);
+                        tR2Type = typeof(System.UInt32);
                         break;			  
 			   		
                     case FieldType.ftLong:
 
                         uiMaxLength = 20;
                         cR4Type = 'N';
-                        aR2Type = typeof(System.Int64);
+                        tR2Type = typeof(System.Int64);
                         break;
 			   		
                     case FieldType.ftULong:
 
                         uiMaxLength = 20;
                         cR4Type = 'N';
-                        aR2Type = typeof(System.UInt64);
+                        tR2Type = typeof(System.UInt64);
                         break;		
 	
                     case FieldType.ftFloat:
 
                         uiMaxLength = 20;
                         cR4Type = 'F';
-                        aR2Type = typeof(System.Single);
+                        tR2Type = typeof(System.Single);
                         break;
 			   		
                     case FieldType.ftDouble:
@@ -423,14 +423,14 @@ namespace QuasaVan.DatabaseUtilities
                         // only a stored length of 8.
                         uiMaxLength = 8;
                         cR4Type = 'B';
-                        aR2Type = typeof(System.Double);
+                        tR2Type = typeof(System.Double);
                         break;
 			   		
                     case FieldType.ftDateTime:
 
                         uiMaxLength = 8;
                         cR4Type = 'T';
-                        aR2Type = typeof(System.DateTime);
+                        tR2Type = typeof(System.DateTime);
                         break;
 			   		
                     case FieldType.ftBinary:
@@ -442,7 +442,7 @@ namespace QuasaVan.DatabaseUtilities
                         else
                             cR4Type = 'X';
 			   			
-                        aR2Type = typeof(System.Byte[]);
+                        tR2Type = typeof(System.Byte[]);
                         break;
 			   		
                     case FieldType.ftStringW:
@@ -457,7 +457,7 @@ namespace QuasaVan.DatabaseUtilities
                         else
                             cR4Type = 'X';
 
-                        aR2Type = typeof(System.String);
+                        tR2Type = typeof(System.String);
                         break;
 			   		
                     default:
@@ -466,14 +466,14 @@ namespace QuasaVan.DatabaseUtilities
                         // letter and .NET type are never used.
                         fSchemaOk = false;
                         cR4Type = ' ';
-                        aR2Type = typeof(System.String);
+                        tR2Type = typeof(System.String);
                         break;
                 }
 
                 if (fSchemaOk)
                 {
-                    aR2Col = new DataColumn(strColName, aR2Type);
-                    Columns.Add(aR2Col);
+                    dcR2Col = new DataColumn(strColName, tR2Type);
+                    Columns.Add(dcR2Col);
 
                     // A repeated name has already thrown from Columns.Add above, so the map only
                     // ever receives distinct names.
@@ -491,9 +491,9 @@ namespace QuasaVan.DatabaseUtilities
                 // Placed after the user columns at index uiNumCols, so user column i is always
                 // Columns[i]. Under natural order it is the primary key that ReadRecordByNumber
                 // searches.
-                aR2Col = new DataColumn("_RECORDNUM_", typeof(System.Int32));
-                aR2Col.ReadOnly = true;
-                Columns.Add(aR2Col);
+                dcR2Col = new DataColumn("_RECORDNUM_", typeof(System.Int32));
+                dcR2Col.ReadOnly = true;
+                Columns.Add(dcR2Col);
             }
             else
             {
@@ -716,11 +716,11 @@ namespace QuasaVan.DatabaseUtilities
 
                 //now, finally, create the actual index on this table
                 short sUnique = lsdk.fUniqueKeys ? (short)20 : (short)0;
-                ushort uAscending = lsdk.fAscendingOrder ? (ushort)0 : (ushort)10;
+                ushort usDescending = lsdk.fAscendingOrder ? (ushort)0 : (ushort)10;
 
                 // fUniqueKeys and fAscendingOrder become the two numeric options passed to T4.add;
                 // the null leaves the tag without a filter expression.
-                int iErrCode = T4.add(lsdk.strKeyName, strKey, null, sUnique, uAscending);
+                int iErrCode = T4.add(lsdk.strKeyName, strKey, null, sUnique, usDescending);
 
                 // A failed add resets all key state like the validation failures above, and keeps
                 // the CodeBase code in LastErrorEx.
@@ -757,7 +757,7 @@ namespace QuasaVan.DatabaseUtilities
             // selecting key 0 or natural order, which also sets PrimaryKey for the cache.
             int iErrCode;
             uint uiColNum;
-            DataColumn aColInfo;
+            DataColumn dcColInfo;
 
             if (fTableOpen)
                 return true;
@@ -789,11 +789,11 @@ namespace QuasaVan.DatabaseUtilities
 
                 for (uiColNum = 0; uiColNum < uiNumCols; uiColNum++)
                 {
-                    aColInfo = Columns[(int)uiColNum];
+                    dcColInfo = Columns[(int)uiColNum];
 
                     // Fields are declared in column order with each column's name, type letter,
                     // stored length and decimal count, so the file's field order matches Columns.
-                    F4.add(aColInfo.ColumnName, acR4Types[uiColNum], 
+                    F4.add(dcColInfo.ColumnName, acR4Types[uiColNum], 
                            (int)auiMaxLengths[uiColNum],
                            (int)auiPrecisions[uiColNum], 0);
                 }
@@ -832,19 +832,19 @@ namespace QuasaVan.DatabaseUtilities
             
             for (uiColNum = 0; uiColNum < uiNumCols; uiColNum++)
             {
-                aColInfo = Columns[(int)uiColNum];
+                dcColInfo = Columns[(int)uiColNum];
 
                 // Memo columns are bound by name without any check. A fixed column must exist in
                 // the file (fld() not 0) with exactly the schema's stored length; for example, a
                 // 30-character string column against a 40-wide field fails with ecSchemaMismatch.
                 if (auiMaxLengths[uiColNum] > 254)
                 {
-                    Field4memo F4M = new Field4memo(D4, aColInfo.ColumnName);
+                    Field4memo F4M = new Field4memo(D4, dcColInfo.ColumnName);
                     aF4[uiColNum] = F4M;
                 }
                 else
                 {
-                    Field4 F4 = new Field4(D4, aColInfo.ColumnName);
+                    Field4 F4 = new Field4(D4, dcColInfo.ColumnName);
                     if (F4.fld() == 0 || F4.len() != auiMaxLengths[uiColNum])
                     {
                         DS.C4.errorCode = 0;
@@ -1854,8 +1854,8 @@ namespace QuasaVan.DatabaseUtilities
         /// <summary>
         /// Parses the 16-digit text written by SetField(DateTime) by position: 4 digits, then six
         /// 2-digit groups at offsets 4 to 14, passed in that order to the seven-part DateTime
-        /// constructor, the last group, hundredths of a second, as milliseconds. The text needs at
-        /// least 16 characters, or Substring throws.
+        /// constructor, the last group, hundredths of a second, times ten as milliseconds. The text
+        /// needs at least 16 characters, or Substring throws.
         /// </summary>
         private bool GetField(uint uiColNum, out DateTime dtValue)
         {
@@ -1868,11 +1868,11 @@ namespace QuasaVan.DatabaseUtilities
             int iMM = Int32.Parse(strDateTime.Substring(4, 2));
             int iDD = Int32.Parse(strDateTime.Substring(6, 2));
             int iHH = Int32.Parse(strDateTime.Substring(8, 2));
-            int iSS = Int32.Parse(strDateTime.Substring(10, 2));
-            int iMS = Int32.Parse(strDateTime.Substring(12, 2));
-            int iNS = Int32.Parse(strDateTime.Substring(14, 2));
+            int iMin = Int32.Parse(strDateTime.Substring(10, 2));
+            int iSS = Int32.Parse(strDateTime.Substring(12, 2));
+            int iFF = Int32.Parse(strDateTime.Substring(14, 2));
             
-            dtValue = new DateTime(iYYYY, iMM, iDD, iHH, iSS, iMS, iNS * 10);
+            dtValue = new DateTime(iYYYY, iMM, iDD, iHH, iMin, iSS, iFF * 10);
 
             return true;
         }
