@@ -3,7 +3,6 @@
  * one back by key and one by record number, updates one, deletes one, packs and closes.
  */
 using System;
-using QuasaVan.DatabaseUtilities;
 
 namespace QuasaVan.DatabaseUtilities.Example
 {

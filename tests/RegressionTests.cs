@@ -3,7 +3,7 @@ using Xunit;
 
 namespace QuasaVan.DatabaseUtilities.Tests
 {
-    public class FaultTests : TableTestBase
+    public class RegressionTests : TableTestBase
     {
         [Fact]
         public void OpenTable_ReturnsTheTableItHoldsUnderThatName()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QuasaVan.DatabaseUtilities.Tests
 {
-    public class JobTests : TableTestBase
+    public class LSDataTableTests : TableTestBase
     {
         private static readonly LSDataColumn[] aAllTypes =
         {
