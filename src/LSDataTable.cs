@@ -1771,9 +1771,9 @@ namespace QuasaVan.DatabaseUtilities
         private bool GetField(uint uiColNum, out bool fValue)
         {
             Field4 F4 = (Field4)aF4[uiColNum];
-            string s = F4.str();
+            string strValue = F4.str();
             // Any other text, including a blank field, reads as true; SetField writes T or F.
-            if (s == "F" || s == "N" || s == "0")
+            if (strValue == "F" || strValue == "N" || strValue == "0")
                 fValue = false;
             else
                 fValue = true;
