@@ -170,8 +170,7 @@ namespace CodeBase
         public int seek(string key, short len)
         {
             byte[] abKey = Encoding.Unicode.GetBytes(key);
-            string strKey = Encoding.Latin1.GetString(abKey, 0, Math.Min(len, abKey.Length));
-            return Seek(rec => KeyOf(tagSelected, rec).StartsWith(strKey, StringComparison.Ordinal));
+            return seek(Encoding.Latin1.GetString(abKey, 0, Math.Min(len, abKey.Length)));
         }
 
         public int seek(double key)
@@ -292,11 +291,11 @@ namespace CodeBase
         }
 
         /// <summary>
-        /// Memo values are kept whole, so saving the file is all it takes.
+        /// Memo values are kept whole in the records, so there is nothing to compress.
         /// </summary>
         public int memoCompress()
         {
-            return Save();
+            return aRecords == null ? Fail(iErrClosed) : 0;
         }
 
         public int lockAll()
